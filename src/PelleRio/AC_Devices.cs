@@ -600,11 +600,14 @@ namespace PelleRio
 
 			if (address == null)
 			{
-				// show dialog to get local address
-				var frmInput = new FormInput();
+				// show dialog to get local address, unless one was entered earlier
+				if (FormInput.ip_address == null)
+				{
+					var frmInput = new FormInput();
 
-				frmInput.StartPosition = FormStartPosition.CenterParent;
-				frmInput.ShowDialog();
+					frmInput.StartPosition = FormStartPosition.CenterParent;
+					frmInput.ShowDialog();
+				}
 
 				address = FormInput.ip_address;
 			}
@@ -868,7 +871,7 @@ namespace PelleRio
 
 				Int32 type = (Int32)BitConverter.ToInt32(recv_buffer, recv_buffer.Length - 4);
 
-				byte[] versionNumber = new byte[4];
+				byte[] versionNumber = new byte[3];
 
 				// High byte gives the letter (1 is 'A') and the low byte gives two decimal digits;
 				// type 0x0112 (274) gives "A18".

@@ -14,6 +14,7 @@ namespace PelleRio
         [STAThread]
         static void Main()
         {
+            SetAddRemoveProgramsIcon();
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new FormMain());

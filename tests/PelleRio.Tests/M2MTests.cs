@@ -1,0 +1,46 @@
+using Xunit;
+
+namespace PelleRio.Tests
+{
+    public class M2MTests
+    {
+        [Fact]
+        public void MqttSettingsAreWrittenReadAndErased()
+        {
+            int index = Boards.Find(Boards.Gateway, Boards.GatewayKey);
+            var mqtt = new MqttCustomServerSettings()
+            {
+                install_host = "install.pellerio.test", install_port = "8443", mqtt_host = "mqtt.pellerio.test", mqtt_port = "8883",
+                install_cuid = "cuid-1", install_user = "user", install_pass = "pass", ca_cert = "-----BEGIN CERTIFICATE-----"
+            };
+
+            Assert.True(Boards.Ac.WriteCustomServer(index, mqtt, null));
+            Assert.True(Boards.Ac.ReadCustomServer(index));
+
+            var read = Boards.Ac.deviceList[index].MqttCustomServer();
+            Assert.Equal(Newtonsoft.Json.JsonConvert.SerializeObject(mqtt), Newtonsoft.Json.JsonConvert.SerializeObject(read));
+
+            Assert.True(Boards.Ac.EraseCustomServer(index));
+            Assert.True(Boards.Ac.ReadCustomServer(index));
+            Assert.Null(Boards.Ac.deviceList[index].MqttCustomServer());
+        }
+
+        [Fact]
+        public void HttpSettingsAreReadForAnHttpBoardThroughTheGivenAddress()
+        {
+            // no local address shares this board's /24: the address FormInput would ask for
+            FormInput.ip_address = System.Net.IPAddress.Parse("10.77.0.1");
+            int index = Boards.Find(Boards.Http, Boards.HttpKey);
+            var http = new HttpCustomServerSettings() { http_event_url = "http://sink.pellerio.test/event", http_event_mime = "application/json", http_event_body = "{}", http_event_method = "POST" };
+
+            Assert.True(Boards.Ac.WriteCustomServer(index, null, http));
+            Assert.True(Boards.Ac.ReadCustomServer(index, true));
+
+            var read = Boards.Ac.deviceList[index].HttpCustomServer();
+            Assert.Equal("http://sink.pellerio.test/event", read.http_event_url);
+            Assert.Equal("application/json", read.http_event_mime);
+            Assert.Equal("{}", read.http_event_body);
+            Assert.Equal("POST", read.http_event_method);
+        }
+    }
+}
