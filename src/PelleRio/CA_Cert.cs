@@ -11,9 +11,8 @@ namespace PelleRio
             var ret = "";
             try
             {
-                var cert2 = new X509Certificate2();
                 byte[] certBytes = Encoding.ASCII.GetBytes(ca_cert);
-                cert2.Import(certBytes);
+                var cert2 = new X509Certificate2(certBytes);
 
                 ret = cert2.ToString(true);
             }

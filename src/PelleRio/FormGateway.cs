@@ -157,6 +157,7 @@ namespace PelleRio
                     cell.Style.BackColor = online ? Color.FromArgb(200, 240, 200) : Color.White;
                 }
             }
+            dataGridViewGroups.Invalidate();
         }
 
         private void buttonBlock_Click(object sender, EventArgs e)
@@ -353,6 +354,7 @@ namespace PelleRio
             this.dataGridViewGroups.AllowUserToAddRows = false;
             this.dataGridViewGroups.AllowUserToDeleteRows = false;
             this.dataGridViewGroups.AllowUserToResizeRows = false;
+            this.dataGridViewGroups.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             this.dataGridViewGroups.BackgroundColor = Color.White;
             this.dataGridViewGroups.ColumnCount = 5;
             this.dataGridViewGroups.Columns[0].HeaderText = "Z";
@@ -373,7 +375,6 @@ namespace PelleRio
             this.dataGridViewGroups.TabIndex = 0;
             foreach (DataGridViewColumn column in this.dataGridViewGroups.Columns)
             {
-                column.Width = 62;
                 column.SortMode = DataGridViewColumnSortMode.NotSortable;
             }
             // 
@@ -396,6 +397,7 @@ namespace PelleRio
             this.dataGridViewIO.AllowUserToAddRows = false;
             this.dataGridViewIO.AllowUserToDeleteRows = false;
             this.dataGridViewIO.AllowUserToResizeRows = false;
+            this.dataGridViewIO.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             this.dataGridViewIO.BackgroundColor = Color.White;
             this.dataGridViewIO.ColumnCount = 2;
             this.dataGridViewIO.Columns[0].HeaderText = "Input";
@@ -413,7 +415,6 @@ namespace PelleRio
             this.dataGridViewIO.TabIndex = 0;
             foreach (DataGridViewColumn column in this.dataGridViewIO.Columns)
             {
-                column.Width = 90;
                 column.SortMode = DataGridViewColumnSortMode.NotSortable;
             }
             // 

@@ -64,6 +64,10 @@ namespace PelleRio
             Text = Application.ProductName + " - " + ac_device.deviceList[index].Serial() + (http ? " HTTP" : " MQTT") + " Custom Server";
             groupBoxMqtt.Visible = !http;
             groupBoxHttp.Visible = http;
+            if (http)
+            {
+                Height -= groupBoxMqtt.Height - groupBoxHttp.Height;
+            }
         }
 
         private void FormM2M_Shown(object sender, EventArgs e)
@@ -239,6 +243,7 @@ namespace PelleRio
             // 
             // panelContent
             // 
+            this.panelContent.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Bottom)));
             this.panelContent.BackColor = Color.White;
             this.panelContent.Controls.Add(this.groupBoxMqtt);
             this.panelContent.Controls.Add(this.groupBoxHttp);
@@ -521,6 +526,7 @@ namespace PelleRio
             // 
             // buttonSave
             // 
+            this.buttonSave.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
             this.buttonSave.Cursor = Cursors.Hand;
             this.buttonSave.FlatStyle = FlatStyle.Flat;
             this.buttonSave.ForeColor = Color.White;
@@ -534,6 +540,7 @@ namespace PelleRio
             // 
             // buttonErase
             // 
+            this.buttonErase.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Right)));
             this.buttonErase.Cursor = Cursors.Hand;
             this.buttonErase.FlatStyle = FlatStyle.Flat;
             this.buttonErase.ForeColor = Color.White;

@@ -42,5 +42,25 @@ namespace PelleRio.Tests
             Assert.Equal("{}", read.http_event_body);
             Assert.Equal("POST", read.http_event_method);
         }
+
+        [Fact]
+        public void ACertificateShowsItsDetailsAndAnythingElseIsRefused()
+        {
+            string pem =
+                "-----BEGIN CERTIFICATE-----\n" +
+                "MIIBjDCCATGgAwIBAgIUH3Y3DCPtRYFpYkrwloL1Xbc87OwwCgYIKoZIzj0EAwIw\n" +
+                "GzEZMBcGA1UEAwwQUGVsbGVSaW8gVGVzdCBDQTAeFw0yNjEyMTMxNjMwNDRaFw0z\n" +
+                "NjEyMTAxNjMwNDRaMBsxGTAXBgNVBAMMEFBlbGxlUmlvIFRlc3QgQ0EwWTATBgcq\n" +
+                "hkjOPQIBBggqhkjOPQMBBwNCAAQkDeVqJOMXP5aH9YGe7UvECLJRpA1iXZd10PwH\n" +
+                "O6N06XQ7IUeXJy3x355Q/gGAA5mWsFbPFlOtQyyPEyedZbL7o1MwUTAdBgNVHQ4E\n" +
+                "FgQUGAzbIHRXW45CJHtkVyEE/2ECq1EwHwYDVR0jBBgwFoAUGAzbIHRXW45CJHtk\n" +
+                "VyEE/2ECq1EwDwYDVR0TAQH/BAUwAwEB/zAKBggqhkjOPQQDAgNJADBGAiEA7SXA\n" +
+                "Q7EHeYnQ0ZLgYL/WQwwkk70lllOR3UQYCOXpjdoCIQC9mvuPBPDVjw8v7HDb/8v2\n" +
+                "UojX6G0hzPDrhbcZciO/qQ==\n" +
+                "-----END CERTIFICATE-----\n";
+
+            Assert.Contains("CN=PelleRio Test CA", CA_Cert.ToString(pem));
+            Assert.Equal("File must be a .crt file.", CA_Cert.ToString("not a certificate"));
+        }
     }
 }
