@@ -1,7 +1,7 @@
 #!/usr/bin/env python3
 """Stand-in for one PelleRio board, used to run and test the program without real hardware.
 
-It answers the UDP protocol described in PROTOCOL.md (port 1234, replies by broadcast to
+It answers the UDP protocol that AC_Devices speaks (port 1234, replies by broadcast to
 255.255.255.255:1234) and the firmware upload exchange (UDP port 3232, then TCP back to the
 program). A board whose version contains "GW" is a gateway and also answers the group,
 status and member commands. All state is kept in memory; every handled command is logged

@@ -76,6 +76,12 @@ namespace PelleRio
             timerStatus.Start();
         }
 
+        private void FormGateway_FormClosed(object sender, FormClosedEventArgs e)
+        {
+            // the dialog is closed, not disposed: its timer would go on polling
+            timerStatus.Stop();
+        }
+
         private static bool parseSerial(object value, out uint serial)
         {
             string text = value == null ? "" : value.ToString().Trim();
@@ -581,6 +587,7 @@ namespace PelleRio
             this.ShowInTaskbar = false;
             this.StartPosition = FormStartPosition.CenterParent;
             this.Text = "PelleRio";
+            this.FormClosed += new FormClosedEventHandler(this.FormGateway_FormClosed);
             this.Shown += new EventHandler(this.FormGateway_Shown);
             this.panelContent.ResumeLayout(false);
             this.groupBoxGroups.ResumeLayout(false);

@@ -44,6 +44,9 @@ namespace PelleRio.Tests
 
                 var e = Assert.Throws<WebException>(() => Request("GET", "http://127.0.0.1:40001/other"));
                 Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)e.Response).StatusCode);
+
+                e = Assert.Throws<WebException>(() => Request("POST", "http://127.0.0.1:40001/", "{not json"));
+                Assert.Equal(HttpStatusCode.InternalServerError, ((HttpWebResponse)e.Response).StatusCode);
             }
             finally
             {
