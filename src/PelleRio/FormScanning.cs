@@ -148,7 +148,7 @@ namespace PelleRio
             this.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.FromArgb(14, 90, 134);
             this.CancelButton = this.buttonCancel;
-            this.ClientSize = new Size(300, 127);
+            this.ClientSize = new Size(300, 135);
             this.ControlBox = false;
             this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.panelContent);

@@ -147,7 +147,7 @@ namespace PelleRio
             this.AutoScaleDimensions = new SizeF(6F, 13F);
             this.AutoScaleMode = AutoScaleMode.Font;
             this.BackColor = Color.FromArgb(14, 90, 134);
-            this.ClientSize = new Size(300, 127);
+            this.ClientSize = new Size(300, 135);
             this.ControlBox = false;
             this.Controls.Add(this.buttonCancel);
             this.Controls.Add(this.panelContent);
