@@ -593,8 +593,6 @@ namespace PelleRio
 
 			int port = 40001;
 
-			CustomServer customServer = new CustomServer(port, null, null);
-
 			IPAddress remoteAddress = deviceList[index].address;
 			IPAddress address = getLocalAddr(remoteAddress);
 
@@ -616,6 +614,8 @@ namespace PelleRio
 			{
 				throw new InvalidOperationException("Invalid Ip Address");
 			}
+
+			CustomServer customServer = new CustomServer(port, null, null);
 
 			string urladdr = "http://" + address.ToString() + ":" + port.ToString() + "/";
 
@@ -697,8 +697,6 @@ namespace PelleRio
 
 			int port = 40001;
 
-			CustomServer customServer = new CustomServer(port, mqttCustomServer, httpCustomServer);
-
 			IPAddress remoteAddress = deviceList[index].address;
 			IPAddress address = getLocalAddr(remoteAddress);
 
@@ -722,6 +720,8 @@ namespace PelleRio
 			{
 				throw new InvalidOperationException("Invalid Ip Address");
 			}
+
+			CustomServer customServer = new CustomServer(port, mqttCustomServer, httpCustomServer);
 
 			string urladdr = "http://" + address.ToString() + ":" + port.ToString() + "/";
 
@@ -1259,6 +1259,8 @@ namespace PelleRio
 				}
 				catch(Exception ex)
 				{
+					serverSocket.Close();
+
 					throw new InvalidOperationException("Socket listen failed!", ex);
 				}
 

@@ -69,6 +69,7 @@ namespace PelleRio
                     Callable = (HttpRequest request) => {
                         if (request.Content == null || request.Content.Length == 0) {
                             this.MqttCustomServerSettings = null;
+                            this.HttpCustomServerSettings = null;
                         } else {
                             // Convert JSON node into json object
                             this.MqttCustomServerSettings = JsonConvert.DeserializeObject<MqttCustomServerSettings>(request.Content);

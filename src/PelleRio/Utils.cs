@@ -24,7 +24,8 @@ namespace PelleRio
 				}
 				s.Append(separator);
 			}
-			s.Remove(s.Length - separator.Length, separator.Length);
+			if (s.Length > 0)
+				s.Remove(s.Length - separator.Length, separator.Length);
 
 			return s.ToString();
 		}
@@ -44,7 +45,7 @@ namespace PelleRio
 			if (str.Count(c => c == '.') != 3)
 				return false;
 
-			return true;
+			return str.Split('.').All(part => int.TryParse(part, out int number) && number <= 255);
 		}
 
 	}

@@ -15,6 +15,7 @@ namespace SimpleHttpServer
         private int Port;
         private TcpListener Listener;
         private bool IsActive = true;
+        private Exception Error;
 
         private HttpProcessor Processor;
 
@@ -52,17 +53,20 @@ namespace SimpleHttpServer
                     // Sleep the main thread to avoid unnecessary overhead
                     Thread.Sleep(1);
                 }
-			} catch (Exception) {
-                // omitted
+			} catch (Exception e) {
+                // Abort ends the loop this way too; any other failure is handed on by Abort
+                if (IsActive) Error = e;
 			}
 		}
 
         /// <summary>
-        /// Stop listening on port.
+        /// Stop listening on port, throwing what made listening fail.
         /// </summary>
         public void Abort ()
         {
+            IsActive = false;
             Listener.Stop();
+            if (Error != null) throw Error;
         }
     }
 }

@@ -1,3 +1,9 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 namespace PelleRio.Tests
@@ -41,6 +47,38 @@ namespace PelleRio.Tests
             Assert.Equal("application/json", read.http_event_mime);
             Assert.Equal("{}", read.http_event_body);
             Assert.Equal("POST", read.http_event_method);
+        }
+
+        /// <summary>
+        /// Closes FormInput once it shows, as a user cancelling it does.
+        /// </summary>
+        static void CancelAddressDialog()
+        {
+            new Thread(() =>
+            {
+                FormInput form;
+                while ((form = Application.OpenForms.OfType<FormInput>().FirstOrDefault(f => f.IsHandleCreated)) == null)
+                {
+                    Thread.Sleep(100);
+                }
+                form.Invoke(new Action(form.Close));
+            }).Start();
+        }
+
+        [Fact]
+        public void CancellingTheAddressDialogLeavesTheServerPortFree()
+        {
+            FormInput.ip_address = null;
+            int index = Boards.Find(Boards.Http, Boards.HttpKey);
+
+            CancelAddressDialog();
+            Assert.Throws<InvalidOperationException>(() => Boards.Ac.ReadCustomServer(index, true));
+            CancelAddressDialog();
+            Assert.Throws<InvalidOperationException>(() => Boards.Ac.WriteCustomServer(index, null, new HttpCustomServerSettings()));
+
+            var listener = new TcpListener(IPAddress.Any, 40001);
+            listener.Start();
+            listener.Stop();
         }
 
         [Fact]
