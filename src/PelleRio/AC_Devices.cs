@@ -1268,7 +1268,7 @@ namespace PelleRio
 
 				otaUdpSocket = new Socket(localAddress.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
 
-				IPEndPoint remoteOTA_UdpEndpoint = new IPEndPoint(remoteAddr, 3232);
+				IPEndPoint remoteOTA_UdpEndpoint = new IPEndPoint(remoteAddr, AC_device.REMOTE_PORT);
 
 				try
 				{
@@ -1287,9 +1287,9 @@ namespace PelleRio
 				try
 				{
 					otaUdpSocket.ReceiveTimeout = 2000;
-					// Announce line: command 0, TCP port the board should connect back to, image
+					// Announce line: FLASH command, TCP port the board should connect back to, image
 					// size, and lowercase hex MD5, ending in a newline.
-					string command = string.Format("{0} {1} {2} {3}\n", 0, port, filesize,
+					string command = string.Format("{0} {1} {2} {3}\n", AC_device.FLASH, port, filesize,
 					firmwareHash);
 					otaUdpSocket.Send(System.Text.Encoding.UTF8.GetBytes(command));
 
@@ -1338,8 +1338,8 @@ namespace PelleRio
 
 					string cnonce = md5_hash(cnonce_string);
 
-					// Second line sends code 200 with the challenge hash and response hash.
-					string authenticate = string.Format("{0} {1} {2}\n", 200, challengeHash, cnonce);
+					// Second line sends the AUTH code with the challenge hash and response hash.
+					string authenticate = string.Format("{0} {1} {2}\n", AC_device.AUTH, challengeHash, cnonce);
 					
 					otaUdpSocket.Send(System.Text.Encoding.UTF8.GetBytes(authenticate));
 
