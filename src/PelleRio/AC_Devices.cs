@@ -869,7 +869,7 @@ namespace PelleRio
 				// endian type number.
 				buffer[0] = System.Text.Encoding.ASCII.GetString(recv_buffer.Skip(8).Take(recv_buffer.Length - 4 - 8).ToArray());
 
-				Int32 type = (Int32)BitConverter.ToInt32(recv_buffer, recv_buffer.Length - 4);
+				Int32 type = BitConverter.ToInt32(recv_buffer, recv_buffer.Length - 4);
 
 				byte[] versionNumber = new byte[3];
 
@@ -878,7 +878,7 @@ namespace PelleRio
 				versionNumber[0] = (byte)('A' + ((type / (16 * 16)) - 1));
 				versionNumber[1] = (byte)('0' + ((type % 256) / 10));
 				versionNumber[2] = (byte)('0' + ((type % 256) % 10));
-				buffer[1] = System.Text.Encoding.ASCII.GetString(versionNumber.ToArray<byte>());
+				buffer[1] = System.Text.Encoding.ASCII.GetString(versionNumber);
 
 				return buffer;
 			}
@@ -1129,9 +1129,8 @@ namespace PelleRio
 			
 			byte[] args = new byte[2];
 
-			// ScanType.Current (-1) is not sent as is, since this branch is only for the other
-			// types... Current is cast to byte and goes out as 255.
-			args[0] = ((byte)(short)sc_type);
+			// ScanType.Current (-1) is cast to byte and goes out as 255.
+			args[0] = ((byte)sc_type);
 			// Per channel timeout is sent in 100 ms units in one byte; the default 300 ms sends 3,
 			// and values from 25600 ms wrap.
 			args[1] = ((byte)(ch_tout / 100));
@@ -1346,7 +1345,7 @@ namespace PelleRio
 					byte[] buffer = new byte[2];
 					otaUdpSocket.Receive(buffer);
 
-					result = System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length);;
+					result = System.Text.Encoding.UTF8.GetString(buffer, 0, buffer.Length);
 
 					otaUdpSocket.Close();
 
@@ -1389,7 +1388,7 @@ namespace PelleRio
 
 						sentData += batchSize;
 
-						worker.ReportProgress((int)((((double)sentData) / (double)filesize) * 100));
+						worker.ReportProgress((int)((double)sentData / filesize * 100));
 
 						// On cancellation the loop exits with the image only partly sent, and the
 						// final OK check below decides the outcome.

@@ -62,7 +62,7 @@ namespace PelleRio
 
             // Byte 6 flags which halves the frame carries; a half whose bit is clear keeps its
             // previous values.
-            if ((byte)(buffer[6] & UPD_ETHERNET) == UPD_ETHERNET)
+            if ((buffer[6] & UPD_ETHERNET) == UPD_ETHERNET)
             {
                 this.dhcp = buffer[7];
                 Array.Copy(buffer, 8, this.ipaddr, 0, 4);
@@ -71,7 +71,7 @@ namespace PelleRio
                 Array.Copy(buffer, 20, this.dns, 0, 4);
             }
 
-            if ((byte)(buffer[6] & UPD_WIFI) == UPD_WIFI)
+            if ((buffer[6] & UPD_WIFI) == UPD_WIFI)
             {
                 // SSID is 32 characters and password 64; trailing zero bytes are kept in the
                 // strings.
@@ -99,7 +99,7 @@ namespace PelleRio
                 _dns = "0.0.0.0";
             }
 
-            this.dhcp = _dhcp == true ? (byte)1 : (byte)0;
+            this.dhcp = _dhcp ? (byte)1 : (byte)0;
 
             string[] _ipaddr_parts = _ipaddr.Split('.');
             string[] _netmask_parts = _netmask.Split('.');
@@ -223,19 +223,19 @@ namespace PelleRio
 
         public bool WiFi_Enabled()
         {
-            return (byte)(this.wifi_opt & OPT_ENABLE) == OPT_ENABLE;
+            return (this.wifi_opt & OPT_ENABLE) == OPT_ENABLE;
         }
         public bool WiFi_KeepOn()
         {
-            return (byte)(this.wifi_opt & OPT_KEEP_ON) == OPT_KEEP_ON;
+            return (this.wifi_opt & OPT_KEEP_ON) == OPT_KEEP_ON;
         }
         public bool WiFi_SmartAP()
         {
-            return (byte)(this.wifi_opt & OPT_SMART_OR_AP) == OPT_SMART_OR_AP;
+            return (this.wifi_opt & OPT_SMART_OR_AP) == OPT_SMART_OR_AP;
         }
         public bool WiFi_DHCP()
         {
-            return (byte)(this.wifi_opt & OPT_DHCP) == OPT_DHCP;
+            return (this.wifi_opt & OPT_DHCP) == OPT_DHCP;
         }
         public string WiFi_SSID()
         {
@@ -322,7 +322,7 @@ namespace PelleRio
             {
                 // Only the low 24 bits are kept for serial comparison, while Status keeps the full
                 // word.
-                this.GroupOnLine[i] = BitConverter.ToUInt32(buffer, (i + 0) * 4) & (uint)0x00FFFFFF;
+                this.GroupOnLine[i] = BitConverter.ToUInt32(buffer, (i + 0) * 4) & 0x00FFFFFF;
                 this.Status[i] = BitConverter.ToUInt32(buffer, (i + 0) * 4);
             }
 
@@ -408,12 +408,12 @@ namespace PelleRio
         /// </summary>
         public bool CloudConnected()
         {
-            return (((byte)(this.CloudStatus & 0x01)) == 0x01);
+            return (this.CloudStatus & 0x01) == 0x01;
         }
 
         public bool CloudInstalled()
         {
-            return (((byte)(this.CloudStatus & 0x02)) == 0x02);
+            return (this.CloudStatus & 0x02) == 0x02;
         }
 
         public bool Blocked()
@@ -538,7 +538,7 @@ namespace PelleRio
         {
             StringBuilder output = new StringBuilder("");
             output.AppendLine("address: " + this.address.ToString());
-            output.Append(this.serial.ToString());
+            output.Append(this.serial);
 
             return output.ToString();
         }
@@ -550,12 +550,12 @@ namespace PelleRio
 
         public string Serial()
         {
-            return this.serial.ToString();
+            return this.serial;
         }
 
         public string Version()
         {
-            return this.version.ToString();
+            return this.version;
         }
 
         public PelleRio.Setup Setup()
