@@ -9,7 +9,7 @@ namespace PelleRio
 {
     public class FormGateway : Form
     {
-        private AC_Devices ac_device;
+        private AC_Devices ac_devices;
         private int index;
 
         private IContainer components;
@@ -33,14 +33,14 @@ namespace PelleRio
         private Button buttonBridge;
         private Timer timerStatus;
 
-        public FormGateway(AC_Devices ac_device, int index)
+        public FormGateway(AC_Devices ac_devices, int index)
         {
             InitializeComponent();
 
-            this.ac_device = ac_device;
+            this.ac_devices = ac_devices;
             this.index = index;
 
-            Text = Application.ProductName + " - Gateway " + ac_device.deviceList[index].Serial();
+            Text = Application.ProductName + " - Gateway " + ac_devices.deviceList[index].Serial();
             dataGridViewGroups.Rows.Add(10);
             dataGridViewIO.Rows.Add(6);
         }
@@ -53,9 +53,9 @@ namespace PelleRio
         private void FormGateway_Shown(object sender, EventArgs e)
         {
             Cursor = Cursors.WaitCursor;
-            if (ac_device.ReadGroups(index))
+            if (ac_devices.ReadGroups(index))
             {
-                Groups groups = ac_device.deviceList[index].groups;
+                Groups groups = ac_devices.deviceList[index].groups;
                 uint[][] members = groupArrays(groups);
                 for (int g = 0; g < members.Length; g++)
                 {
@@ -123,7 +123,7 @@ namespace PelleRio
                 return;
             }
 
-            Groups groups = ac_device.deviceList[index].groups;
+            Groups groups = ac_devices.deviceList[index].groups;
             uint[][] arrays = groupArrays(groups);
             for (int g = 0; g < arrays.Length; g++)
             {
@@ -134,7 +134,7 @@ namespace PelleRio
             groups.SetMode(mode);
 
             Cursor = Cursors.WaitCursor;
-            if (ac_device.WriteGroups(index, groups.GetBytes()))
+            if (ac_devices.WriteGroups(index, groups.GetBytes()))
             {
                 MessageBox.Show(this, "Write groups done.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.None);
             }
@@ -143,12 +143,12 @@ namespace PelleRio
 
         private void timerStatus_Tick(object sender, EventArgs e)
         {
-            if (!ac_device.UpdateStatus(index))
+            if (!ac_devices.UpdateStatus(index))
             {
                 return;
             }
 
-            Groups groups = ac_device.deviceList[index].groups;
+            Groups groups = ac_devices.deviceList[index].groups;
             labelBlocked.Text = groups.Blocked() ? "Blocked" : "Not blocked";
             labelCloud.Text = "Cloud: " + (groups.CloudInstalled() ? "installed" : "not installed") + ", " + (groups.CloudConnected() ? "connected" : "not connected");
             labelBits.Text = "Inputs: " + Convert.ToString(groups.BitsInput, 2).PadLeft(8, '0') + "   Outputs: " + Convert.ToString(groups.BitsOutput, 2).PadLeft(8, '0');
@@ -168,7 +168,7 @@ namespace PelleRio
 
         private void buttonBlock_Click(object sender, EventArgs e)
         {
-            if (ac_device.Block(index))
+            if (ac_devices.Block(index))
             {
                 timerStatus_Tick(sender, e);
             }
@@ -176,7 +176,7 @@ namespace PelleRio
 
         private void buttonUnblock_Click(object sender, EventArgs e)
         {
-            if (ac_device.Unblock(index))
+            if (ac_devices.Unblock(index))
             {
                 timerStatus_Tick(sender, e);
             }
@@ -205,7 +205,7 @@ namespace PelleRio
                 return;
             }
 
-            string[] version = ac_device.ReadGroupVer(index, serial);
+            string[] version = ac_devices.ReadGroupVer(index, serial);
             if (version[0] != null)
             {
                 labelVersion.Text = serial + ": version " + version[0] + ", type " + version[1];
@@ -251,7 +251,7 @@ namespace PelleRio
 
                 // no status polling while the update owns the board
                 timerStatus.Stop();
-                FormUpdate formUpdate = new FormUpdate(ac_device, index, stream, stream.Length, 4000, serial, formPassword.authkey);
+                FormUpdate formUpdate = new FormUpdate(ac_devices, index, stream, stream.Length, 4000, serial, formPassword.authkey);
                 formUpdate.StartPosition = FormStartPosition.CenterParent;
                 formUpdate.ShowDialog(this);
                 timerStatus.Start();
@@ -281,7 +281,7 @@ namespace PelleRio
                 Cursor = Cursors.WaitCursor;
                 try
                 {
-                    ac_device.UpdateBridge(index, serial, (ulong)stream.Length, stream);
+                    ac_devices.UpdateBridge(index, serial, (ulong)stream.Length, stream);
                     Cursor = Cursors.Default;
                     MessageBox.Show(this, "Bridge update of " + serial + " done.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.None);
                 }

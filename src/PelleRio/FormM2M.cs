@@ -8,7 +8,7 @@ namespace PelleRio
 {
     public class FormM2M : Form
     {
-        private AC_Devices ac_device;
+        private AC_Devices ac_devices;
         private int index;
         private bool http;
         private string ca_cert;
@@ -53,15 +53,15 @@ namespace PelleRio
             return version.Contains("HT");
         }
 
-        public FormM2M(AC_Devices ac_device, int index, bool http)
+        public FormM2M(AC_Devices ac_devices, int index, bool http)
         {
             InitializeComponent();
 
-            this.ac_device = ac_device;
+            this.ac_devices = ac_devices;
             this.index = index;
             this.http = http;
 
-            Text = Application.ProductName + " - " + ac_device.deviceList[index].Serial() + (http ? " HTTP" : " MQTT") + " Custom Server";
+            Text = Application.ProductName + " - " + ac_devices.deviceList[index].Serial() + (http ? " HTTP" : " MQTT") + " Custom Server";
             groupBoxMqtt.Visible = !http;
             groupBoxHttp.Visible = http;
             if (http)
@@ -76,9 +76,9 @@ namespace PelleRio
             try
             {
                 // read settings from device
-                if (ac_device.ReadCustomServer(index, http))
+                if (ac_devices.ReadCustomServer(index, http))
                 {
-                    setSettings(ac_device.deviceList[index]);
+                    setSettings(ac_devices.deviceList[index]);
                 }
             }
             catch (Exception ex)
@@ -143,7 +143,7 @@ namespace PelleRio
             try
             {
                 // write settings to device
-                if (ac_device.WriteCustomServer(index, mqtt_cs, http_cs))
+                if (ac_devices.WriteCustomServer(index, mqtt_cs, http_cs))
                 {
                     MessageBox.Show(this, "Custom server settings saved.", Application.ProductName, MessageBoxButtons.OK, MessageBoxIcon.None);
                 }
@@ -163,10 +163,10 @@ namespace PelleRio
             }
 
             Cursor = Cursors.WaitCursor;
-            if (ac_device.EraseCustomServer(index))
+            if (ac_devices.EraseCustomServer(index))
             {
-                ac_device.deviceList[index].SetCustomServer();
-                setSettings(ac_device.deviceList[index]);
+                ac_devices.deviceList[index].SetCustomServer();
+                setSettings(ac_devices.deviceList[index]);
             }
             Cursor = Cursors.Default;
         }

@@ -12,7 +12,7 @@ namespace PelleRio
     {
         public List<AC_device> devices = new List<AC_device>();
 
-        private AC_Devices ac_device;
+        private AC_Devices ac_devices;
         private string address;
         private ushort wait_time;
 
@@ -23,13 +23,13 @@ namespace PelleRio
         private Button buttonCancel;
         private BackgroundWorker bkgndWorkerScan;
 
-        public FormScanning(AC_Devices ac_device, string address, ushort wait_time)
+        public FormScanning(AC_Devices ac_devices, string address, ushort wait_time)
         {
             InitializeComponent();
 
             Text = Application.ProductName;
 
-            this.ac_device = ac_device;
+            this.ac_devices = ac_devices;
             this.address = address;
             this.wait_time = wait_time;
         }
@@ -49,7 +49,7 @@ namespace PelleRio
             }
 
             bkgndWorkerScan.ReportProgress(0);
-            e.Result = ac_device.ScanDevices(address, 1000, 2, bkgndWorkerScan);
+            e.Result = ac_devices.ScanDevices(address, 1000, 2, bkgndWorkerScan);
         }
 
         private void bkgndWorkerScan_ProgressChanged(object sender, ProgressChangedEventArgs e)

@@ -10,7 +10,7 @@ namespace PelleRio
     {
         public bool result = false;
 
-        private AC_Devices ac_device;
+        private AC_Devices ac_devices;
         private int index;
         private Stream firmware;
         private long size;
@@ -25,13 +25,13 @@ namespace PelleRio
         private Button buttonCancel;
         private BackgroundWorker bkgndWorkerUpdate;
 
-        public FormUpdate(AC_Devices ac_device, int index, Stream firmware, long size, int port, string br_serial_id, string br_authkey)
+        public FormUpdate(AC_Devices ac_devices, int index, Stream firmware, long size, int port, string br_serial_id, string br_authkey)
         {
             InitializeComponent();
 
             Text = Application.ProductName;
 
-            this.ac_device = ac_device;
+            this.ac_devices = ac_devices;
             this.index = index;
             this.firmware = firmware;
             this.size = size;
@@ -47,7 +47,7 @@ namespace PelleRio
 
         private void bkgndWorkerUpdate_DoWork(object sender, DoWorkEventArgs e)
         {
-            ac_device.Update(index, port, firmware, size, bkgndWorkerUpdate, br_serial_id, br_authkey);
+            ac_devices.Update(index, port, firmware, size, bkgndWorkerUpdate, br_serial_id, br_authkey);
         }
 
         private void bkgndWorkerUpdate_ProgressChanged(object sender, ProgressChangedEventArgs e)
