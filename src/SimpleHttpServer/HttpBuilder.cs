@@ -6,23 +6,21 @@ namespace SimpleHttpServer
     {
         public static HttpResponse InternalServerError()
         {
-            string responseString = "Error";
             return new HttpResponse()
             {
                 ReasonPhrase = "InternalServerError",
                 StatusCode = "500",
-                ContentAsUTF8 = responseString
+                ContentAsUTF8 = "Error"
             };
         }
 
         public static HttpResponse NotFound()
         {
-            string responseString = "Error";
             return new HttpResponse()
             {
                 ReasonPhrase = "NotFound",
                 StatusCode = "404",
-                ContentAsUTF8 = responseString
+                ContentAsUTF8 = "Error"
             };
         }
     }
